@@ -211,8 +211,8 @@ internal class KyVietSigner
                         // Serialize only the fields the page needs.
                         list.Add(new {
                             thumbprint = c.Thumbprint,
-                            issuer = c.GetNameInfo(X509NameType.SimpleName, false),
-                            subject = c.GetNameInfo(X509NameType.SimpleName, true),
+                            issuer = c.GetNameInfo(X509NameType.SimpleName, true),
+                            subject = c.GetNameInfo(X509NameType.SimpleName, false),
                             expires = c.NotAfter.ToString("yyyy-MM-dd"),
                             storage = "windows-certificate-store"
                         });
@@ -260,7 +260,7 @@ internal class KyVietSigner
                 {
                     return new {
                         signature = Convert.ToBase64String(Ca2CmsSigner.Sign(inside, cert, bytes)),
-                        signingTime = cert.Thumbprint,
+                        signingTime = DateTime.UtcNow.ToString("o"),
                         pkcs11 = true
                     };
                 }
@@ -281,8 +281,8 @@ internal class KyVietSigner
             catch (CryptographicException cryptoError) { throw new Exception("Bước kiểm tra chữ ký sau khi ký: " + CryptoError(cryptoError), cryptoError); }
             return new {
                 signature = Convert.ToBase64String(cms.Encode()),
-                signingTime = cert.Thumbprint,
-                pkcs11 = true
+                signingTime = DateTime.UtcNow.ToString("o"),
+                pkcs11 = Hardware(cert)
             };
         }
     }
