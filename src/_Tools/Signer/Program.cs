@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -100,7 +99,7 @@ internal class KyVietSigner
         byte[] data = Encoding.UTF8.GetBytes(json.Serialize(value));
         c.Response.StatusCode = code;
         c.Response.ContentType = "application/json; charset=utf-8";
-        ((NameValueCollection)c.Response.Headers)["Cache-Control"] = "no-store";
+        c.Response.Headers["Cache-Control"] = "no-store";
         c.Response.ContentLength64 = data.Length;
         c.Response.OutputStream.Write(data, 0, data.Length);
         c.Response.Close();
@@ -270,7 +269,7 @@ internal class KyVietSigner
                 }
             }
 
-            var cms = new SignedCms(new System.Security.Cryptography.Pkcs.ContentInfo(inside), true);
+            var cms = new SignedCms(new ContentInfo(inside), true);
             var signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, cert);
             signer.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1");
             // Put CA2's full issuing chain in SignedData certificates; omit only the self-signed trust anchor.
@@ -315,13 +314,13 @@ internal class KyVietSigner
                         continue;
                     }
                     Origin = req.Headers["Origin"];
-                    ((NameValueCollection)c.Response.Headers)["Access-Control-Allow-Origin"] = Origin;
-                    ((NameValueCollection)c.Response.Headers)["Vary"] = "Origin";
+                    c.Response.Headers["Access-Control-Allow-Origin"] = Origin;
+                    c.Response.Headers["Vary"] = "Origin";
                     if (req.HttpMethod == "OPTIONS")
                     {
-                        ((NameValueCollection)c.Response.Headers)["Access-Control-Allow-Methods"] = "POST";
-                        ((NameValueCollection)c.Response.Headers)["Access-Control-Allow-Headers"] = "Content-Type, X-KyViet-Session";
-                        ((NameValueCollection)c.Response.Headers)["Access-Control-Allow-Private-Network"] = "true";
+                        c.Response.Headers["Access-Control-Allow-Methods"] = "POST";
+                        c.Response.Headers["Access-Control-Allow-Headers"] = "Content-Type, X-KyViet-Session";
+                        c.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
                         Reply(c, 200, new { ok = true });
                         continue;
                     }
