@@ -24,7 +24,7 @@ internal class KyVietSigner
     static string sessionOrigin;
 
     static HashSet<string> batchHashes;
-    static string batchCertificate;
+    static string batchThumbprint;
     static DateTime batchExpires;
     static X509Certificate2 batchCert;
     static string session;
@@ -47,7 +47,7 @@ internal class KyVietSigner
     static void EndBatch()
     {
         batchHashes = null;
-        batchCertificate = null;
+        batchThumbprint = null;
         if (batchCert != null)
         {
             batchCert.Dispose();
@@ -194,7 +194,7 @@ internal class KyVietSigner
                 batchCert = new X509Certificate2(found[0]);
             }
             batchHashes = hashes;
-            batchCertificate = thumbprint;
+            batchThumbprint = thumbprint;
             batchExpires = DateTime.UtcNow.AddMinutes(10);
             return new { ok = true, count = raw.Count };
         }
@@ -233,22 +233,22 @@ internal class KyVietSigner
             var found = store.Certificates.Find(X509FindType.FindByThumbprint, thumb, false);
             if (found.Count != 1 || !Usable(found[0]))
                 throw new Exception("Không tìm thấy chứng thư RSA có khóa riêng hợp lệ trong kho Windows của tài khoản hiện tại.");
-            var cert = batchCert != null && batchCertificate == thumb && DateTime.UtcNow < batchExpires
+            var cert = batchCert != null && batchThumbprint == thumb && DateTime.UtcNow < batchExpires
                 ? batchCert : found[0];
 
-            X509Certificate2[] bytes;
+            X509Certificate2[] chainCertificates;
             using (var chain = new X509Chain())
             {
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
                 chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
                 chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromSeconds(15);
                 if (!chain.Build(cert)) throw new Exception("Không xác minh được chuỗi tin cậy hoặc trạng thái thu hồi. Kiểm tra mạng và chứng thư gốc của nhà cung cấp.");
-                bytes = chain.ChainElements.Cast<X509ChainElement>().Select(e => e.Certificate).Where(c => c.SubjectName.Name != c.IssuerName.Name).ToArray();
+                chainCertificates = chain.ChainElements.Cast<X509ChainElement>().Select(e => e.Certificate).Where(c => c.SubjectName.Name != c.IssuerName.Name).ToArray();
             }
             string hash;
             using (var sha = SHA256.Create())
                 hash = BitConverter.ToString(sha.ComputeHash(src)).Replace("-", "");
-            if ((batchHashes == null || batchCertificate != thumb || DateTime.UtcNow >= batchExpires || !batchHashes.Remove(fileName + "\n" + hash)) &&
+            if ((batchHashes == null || batchThumbprint != thumb || DateTime.UtcNow >= batchExpires || !batchHashes.Remove(fileName + "\n" + hash)) &&
                 !Confirm("Website: " + Origin + "\nTài liệu: " + fileName + "\nNgười ký: " +
                 cert.GetNameInfo(X509NameType.SimpleName, false) + "\nSerial: " + cert.SerialNumber + "\nSHA-256: " + hash +
                 "\n\nXác nhận ký tài liệu bạn vừa xem trên website. PIN được nhập trong cửa sổ của driver Token."))
@@ -258,7 +258,7 @@ internal class KyVietSigner
                 try
                 {
                     return new {
-                        signature = Convert.ToBase64String(Ca2CmsSigner.Sign(inside, cert, bytes)),
+                        signature = Convert.ToBase64String(Ca2CmsSigner.Sign(inside, cert, chainCertificates)),
                         signingTime = DateTime.UtcNow.ToString("o"),
                         pkcs11 = true
                     };
