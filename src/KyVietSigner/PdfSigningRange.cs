@@ -12,10 +12,10 @@ internal static class PdfSigningRange
         {
             int a, b, c;
             if (!int.TryParse(m.Groups[1].Value, out a) || !int.TryParse(m.Groups[2].Value, out b) || !int.TryParse(m.Groups[3].Value, out c)) continue;
-            if ((long)b + c != pdf.Length || a < m.Index + m.Length || b - a != 65538 || b >= pdf.Length || pdf[a] != 60 || pdf[b - 1] != 62) continue;
+            if ((long)b + c != pdf.Length || a < m.Index + m.Length || b - a != 65538 || b >= pdf.Length || pdf[a] != '<' || pdf[b - 1] != '>') continue;
             if (!Regex.IsMatch(s.Substring(m.Index + m.Length, a - m.Index - m.Length), @"/Contents\s*$")) continue;
             bool zeroes = true;
-            for (int i = a + 1; i < b - 1; i++) if (pdf[i] != 48) { zeroes = false; break; }
+            for (int i = a + 1; i < b - 1; i++) if (pdf[i] != '0') { zeroes = false; break; }
             if (!zeroes) continue;
             start = a;
             end = b;

@@ -71,7 +71,7 @@ internal class KyVietSigner
                 {
                     byte[] data = new byte[4];
                     int n;
-                    return NCryptGetProperty(h, "Impl Type", data, 4, out n, 0) == 0 && (BitConverter.ToInt32(data, 0) & 1) != 0;
+                    return NCryptGetProperty(h, "Impl Type", data, data.Length, out n, 0) == 0 && (BitConverter.ToInt32(data, 0) & 1) != 0;
                 }
                 finally { NCryptFreeObject(h); }
             }
@@ -324,7 +324,7 @@ internal class KyVietSigner
                         Reply(c, 200, new { ok = true });
                         continue;
                     }
-                    if (req.HttpMethod != "POST" || req.ContentType == null || !req.ContentType.StartsWith("application/json") || req.ContentLength64 < 0 || req.ContentLength64 > 33554432)
+                    if (req.HttpMethod != "POST" || req.ContentType == null || !req.ContentType.StartsWith("application/json") || req.ContentLength64 < 0 || req.ContentLength64 > json.MaxJsonLength)
                     {
                         Reply(c, 400, new { error = "Yêu cầu không hợp lệ." });
                         continue;
